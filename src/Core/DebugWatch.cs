@@ -64,7 +64,7 @@ namespace MidaVia.Core
             // For remote analysis: which other mods are loaded. Two mods hooking the
             // same game method in a conflicting way has to be pinned down by name, not
             // inferred from behaviour.
-            foreach (PluginInfo p in Chainloader.PluginInfos.Values.OrderBy(p => p.Metadata.Name))
+            foreach (BepInEx.PluginInfo p in Chainloader.PluginInfos.Values.OrderBy(p => p.Metadata.Name))
                 Log.Debug($"  Plugin: {p.Metadata.Name} {p.Metadata.Version} ({p.Metadata.GUID})");
 
             string mask = WaterMask?.ToString() ?? "unreadable";
