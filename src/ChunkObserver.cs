@@ -124,9 +124,10 @@ internal sealed class ChunkObserver : MonoBehaviour, Hoverable, Interactable
 
         ZDO zdo = _nview.GetZDO();
         string size = ObserverPiece.SizeLabel(zdo.GetPrefab());
+        int zones = ObserverPiece.ZonesOf(zdo.GetPrefab());
         // Blocked is checked first, so a blocked observer shows as off even when its active flag is set.
         string status = zdo.GetBool(Observers.BlockedKey) ? "<color=#ff8080>Off</color>: built while only admins could build these"
-            : zdo.GetBool(Observers.ActiveKey) ? $"<color=#80ff80>On</color>: keeps {size} zone(s) loaded"
+            : zdo.GetBool(Observers.ActiveKey) ? $"<color=#80ff80>On</color> ({size}): keeps {zones} zone(s) loaded"
             : $"<color=#a0a0a0>Off</color> ({size})";
         string builder = zdo.GetString("QCL_builder", "");
         return GetHoverName() + "\n" + status + (string.IsNullOrEmpty(builder) ? "" : "\nBuilt by " + builder)

@@ -132,7 +132,9 @@ namespace MidaVia.Core
         internal static string PlayerName(long uid)
         {
             if (uid == 0) return "nobody";
-            if (uid == ZDOMan.GetSessionID()) return "the server";
+            // A local game's own session is its player's.
+            if (uid == ZDOMan.GetSessionID())
+                return ZNet.instance.IsDedicated() || Player.m_localPlayer == null ? "the server" : Player.m_localPlayer.GetPlayerName();
             ZNetPeer peer = ZNet.instance?.GetPeer(uid);
             if (peer == null) return $"player {uid} (gone)";
             return string.IsNullOrEmpty(peer.m_playerName) ? $"player {uid}" : peer.m_playerName;
