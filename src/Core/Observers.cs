@@ -61,6 +61,8 @@ namespace MidaVia.Core
         internal static void ServerStart()
         {
             All.Clear();
+            // Bolts held back in an earlier session don't belong in this one's summary.
+            RadiationPause.TakeHeldBack();
             foreach (ZDO zdo in GameAccess.ObjectsById(ZDOMan.instance).Values)
                 if (ObserverPiece.IsObserver(zdo.GetPrefab()))
                     All[zdo.m_uid] = Read(zdo);
