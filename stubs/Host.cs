@@ -163,8 +163,8 @@ namespace StandIn
         }
 
         /// <summary>A call arriving from the peer, as its client would send it.</summary>
-        public static void Deliver(ZNetPeer from, string method, params object[] args) => ZRoutedRpc.instance.Handle(from.m_uid, ZDOID.None, method, args);
-        public static void Deliver(ZNetPeer from, ZDOID target, string method, params object[] args) => ZRoutedRpc.instance.Handle(from.m_uid, target, method, args);
+        public static void Deliver(ZNetPeer from, string method, params object[] args) => ZRoutedRpc.instance.Handle(from.m_uid, ZDOID.None, method, ZPackage.Serialize(args));
+        public static void Deliver(ZNetPeer from, ZDOID target, string method, params object[] args) => ZRoutedRpc.instance.Handle(from.m_uid, target, method, ZPackage.Serialize(args));
 
         /// <summary>The calls this session sent to the peer (or to everybody).</summary>
         public static List<ZRoutedRpc.RoutedCall> SentTo(ZNetPeer peer) =>

@@ -401,8 +401,9 @@ namespace UnityEngine
 
         private static void Run(Behaviour b, string method)
         {
-            if (b.m_started && b.isActiveAndEnabled && !b.m_destroyed && Find(b.GetType(), method) != null) Call(b, method);
-            else if (method == "FixedUpdate" && b.m_awakened && b.isActiveAndEnabled && !b.m_destroyed && Find(b.GetType(), method) != null) Call(b, method);
+            // FixedUpdate may come before Start, Update only after it.
+            bool ready = method == "FixedUpdate" ? b.m_awakened : b.m_started;
+            if (ready && b.isActiveAndEnabled && !b.m_destroyed && Find(b.GetType(), method) != null) Call(b, method);
         }
 
         internal static void Step(Coroutine c)

@@ -377,20 +377,20 @@ public class ZRoutedRpc
 
     public void InvokeRoutedRPC(long targetPeerID, ZDOID targetZDO, string methodName, params object[] parameters)
     {
-        ZPackage.Serialize(parameters);
+        // Serialized even when the call only goes out, so what can't travel fails here as it would in the game.
+        ZPackage package = ZPackage.Serialize(parameters);
         if (targetPeerID != m_id)
             m_sent.Add(new RoutedCall
             {
                 Target = targetPeerID, TargetZDO = targetZDO, Method = methodName,
                 Args = parameters.Select(p => p is ZPackage z ? new ZPackage(z.GetArray()) : p).ToArray()
             });
-        if (targetPeerID == m_id || targetPeerID == Everybody) Handle(m_id, targetZDO, methodName, parameters);
+        if (targetPeerID == m_id || targetPeerID == Everybody) Handle(m_id, targetZDO, methodName, package);
     }
 
-    /// <summary>The host's part: a call arriving as if the peer sender had sent it.</summary>
-    internal void Handle(long sender, ZDOID targetZDO, string methodName, object[] parameters)
+    /// <summary>A call arriving here, from this session or (the host's part) as if the peer sender had sent it.</summary>
+    internal void Handle(long sender, ZDOID targetZDO, string methodName, ZPackage package)
     {
-        ZPackage package = ZPackage.Serialize(parameters);
         if (!targetZDO.IsNone())
         {
             ZNetView view = ZNetScene.instance?.FindInstance(targetZDO);
