@@ -130,7 +130,7 @@ internal sealed class ChunkObserver : MonoBehaviour, Hoverable, Interactable
             : zdo.GetBool(Observers.ActiveKey) ? $"<color=#80ff80>On</color> ({size}): keeps {zones} zone(s) loaded"
             : $"<color=#a0a0a0>Off</color> ({size})";
         string builder = zdo.GetString("QCL_builder", "");
-        return GetHoverName() + "\n" + status + (string.IsNullOrEmpty(builder) ? "" : "\nBuilt by " + builder)
-            + "\n[<color=yellow><b>$KEY_Use</b></color>] Switch on/off\n[<color=yellow><b>$KEY_AltPlace + $KEY_Use</b></color>] Show the zone grid";
+        return Localization.instance.Localize(GetHoverName() + "\n" + status + (string.IsNullOrEmpty(builder) ? "" : "\nBuilt by " + builder)
+            + "\n[<color=yellow><b>$KEY_Use</b></color>] Switch on/off\n[<color=yellow><b>$KEY_AltPlace + $KEY_Use</b></color>] Show the zone grid");
     }
 }

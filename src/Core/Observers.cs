@@ -16,7 +16,7 @@ namespace MidaVia.Core
         internal const string ActiveKey = "QCL_active";
         internal const string BlockedKey = "QCL_blocked";
         internal const string AdminKey = "QCL_admin";
-        /// <summary>When the observer was last switched on, in real UTC ticks; kept in its ZDO so the expiry count survives a restart.</summary>
+        /// <summary>When the observer was last switched on, in real UTC ticks, while expiry counts (0 otherwise); kept in its ZDO so the count survives a restart.</summary>
         private const string OnSinceKey = "QCL_onSince";
 
         internal sealed class Info
@@ -116,13 +116,15 @@ namespace MidaVia.Core
             Phantoms.Refresh();
         }
 
-        // Every observer's count starts again from now.
+        // Every observer's count starts again from now, or is dropped while expiry is off.
         internal static void ExpiryChanged()
         {
             if (ZDOMan.instance == null) return;
             foreach (Info info in All.Values)
-                ZDOMan.instance.GetZDO(info.Id)?.Set(OnSinceKey, DateTime.UtcNow.Ticks);
+                ZDOMan.instance.GetZDO(info.Id)?.Set(OnSinceKey, FreshCount());
         }
+
+        private static long FreshCount() => Settings.ExpireAfterHours.Value > 0 ? DateTime.UtcNow.Ticks : 0L;
 
         internal static bool IsAdmin(long uid)
         {
@@ -183,7 +185,7 @@ namespace MidaVia.Core
         {
             long since = zdo.GetLong(OnSinceKey);
             if (since != 0) return since;
-            // An observer switched on before expiry counted starts its count now.
+            // An observer switched on while expiry was off starts its count now.
             since = DateTime.UtcNow.Ticks;
             zdo.Set(OnSinceKey, since);
             return since;
@@ -260,7 +262,7 @@ namespace MidaVia.Core
                 return;
             }
             SetFlag(zdo, ActiveKey, info.On = !info.On);
-            if (info.On) zdo.Set(OnSinceKey, DateTime.UtcNow.Ticks);
+            if (info.On) zdo.Set(OnSinceKey, FreshCount());
             Log.Info($"{PlayerName(sender)} switched the {Describe(info)} {(info.On ? "on" : "off")}.");
             Tell(sender, info.On ? $"Observer on: it keeps {ObserverPiece.ZonesOf(info.Prefab)} zone(s) loaded." : "Observer off.");
             Recompute();

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
+using BepInEx.Configuration;
 using StandIn;
 using UnityEngine;
 using Xunit;
@@ -118,6 +120,7 @@ public class ObserverTests
         Assert.True(observer.Interact(astrid, false, false));
         Assert.Equal("Observer on: it keeps 9 zone(s) loaded.", MessageHud.instance.m_messages.Last());
         Assert.Contains("On</color> (3x3): keeps 9 zone(s) loaded", observer.GetHoverText());
+        Assert.DoesNotContain("$", observer.GetHoverText());
 
         Assert.True(observer.Interact(astrid, false, false));
         Assert.Equal("Observer off.", MessageHud.instance.m_messages.Last());
@@ -128,11 +131,14 @@ public class ObserverTests
     public void ExpiresAfterTheHoursSinceSwitchedOnAndChangingTheSettingRestartsTheCount()
     {
         TestGame.Server();
-        Settings.ExpireAfterHours.Value = 1;
         ZNetPeer bjorn = Host.Connect("Bjorn", Far);
         ZDO first = TestGame.Built(bjorn, 7, ObserverPiece.SingleName, Zone(10, 10));
         ZDO second = TestGame.Built(bjorn, 7, ObserverPiece.SingleName, Zone(12, 10));
+        // Switched on while the option is 0, it holds no count; set to 1 as in a .cfg read at the start
+        // (no SettingChanged), its count starts at the next tick.
         TestGame.Switch(bjorn, 7, first);
+        Assert.Equal(0L, first.GetLong("QCL_onSince"));
+        typeof(ConfigEntry<int>).GetMethod("Load", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(Settings.ExpireAfterHours, [1]);
         TestGame.Switch(bjorn, 7, second);
         // Bjorn leaves; nobody owns the observers now, so the server sets their flags itself.
         Host.Disconnect(bjorn);
