@@ -83,7 +83,7 @@ internal sealed class ChunkObserver : MonoBehaviour, Hoverable, Interactable
         }
 
         ZNetPeer? serverPeer = ZNet.instance.GetServerPeer();
-        if (!ZNet.instance.IsServer() && (serverPeer == null || sender != serverPeer.m_uid))
+        if (ZNet.instance.IsServer() ? sender != ZDOMan.GetSessionID() : serverPeer == null || sender != serverPeer.m_uid)
         {
             return;
         }

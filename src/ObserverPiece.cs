@@ -359,8 +359,8 @@ internal sealed class PhantomSpawner : MonoBehaviour, Hoverable
         // Only the server may set these keys; a request from any other client is dropped.
         ZNetPeer? serverPeer = ZNet.instance.GetServerPeer();
 
-        // On the server itself this sender check is skipped.
-        if (!ZNet.instance.IsServer() && (serverPeer == null || sender != serverPeer.m_uid))
+        // On the server itself the sender must be the server's own session.
+        if (ZNet.instance.IsServer() ? sender != ZDOMan.GetSessionID() : serverPeer == null || sender != serverPeer.m_uid)
         {
             return;
         }

@@ -49,7 +49,7 @@ namespace MidaVia.Core
             // Turning the option on asks for the list again, and turning it off clears the pins
             // through Redraw.
             Settings.ShowOnMap.SettingChanged += (_, __) => { _requestedIn = null; Redraw(); };
-            Jotunn.Managers.SynchronizationManager.OnAdminStatusChanged += () => _requestedIn = null;
+            Jotunn.Managers.SynchronizationManager.OnAdminStatusChanged += () => { _requestedIn = null; Redraw(); };
         }
 
         // An admin client that wants pins asks for the list once a session; after that the server

@@ -42,6 +42,10 @@ public class PhantomTests
         Host.Run(10f, 0.5f);
         Assert.True(phantom.GetBool("QCL_active"));
         Assert.Contains("Active</color>", PhantomHover(phantom));
+        // The server owns the phantom and the observer and takes their flags from nobody else.
+        Host.Deliver(astrid, phantom.m_uid, "QCL_SetBool", "QCL_active", false);
+        Host.Deliver(astrid, spawnersZone.m_uid, "QCL_SetBool", "QCL_active", false);
+        Assert.True(phantom.GetBool("QCL_active") && spawnersZone.GetBool("QCL_active"));
         ZDO surtling = ZDOMan.instance.GetZDO(imps.GetZDOID(ZDOVars.s_spawnId));
         Assert.NotNull(surtling);
         Assert.True(surtling.GetBool("QCL_phantom"));
