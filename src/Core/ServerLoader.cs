@@ -63,7 +63,7 @@ namespace MidaVia.Core
         private readonly List<Vector3> _stationsThisPass = new List<Vector3>();
 
         /// <summary>
-        /// Set by Start_ and cleared by Stop or OnDestroy, so the start-up reset runs once per
+        /// Set by StartSession and cleared by Stop or OnDestroy, so the start-up reset runs once per
         /// server session.
         /// </summary>
         internal static bool Running { get; private set; }
@@ -90,7 +90,7 @@ namespace MidaVia.Core
             {
                 if (Running)
                 {
-                    // The server went away: drop per-session state so the next Start_ begins
+                    // The server went away: drop per-session state so the next StartSession begins
                     // empty.
                     Stop();
                 }
@@ -98,7 +98,7 @@ namespace MidaVia.Core
             }
             if (!Running)
             {
-                Start_();
+                StartSession();
             }
 
             // Unscaled so the timers keep real time even if the game's time scale changes.
@@ -150,7 +150,7 @@ namespace MidaVia.Core
             }
         }
 
-        private void Start_()
+        private void StartSession()
         {
             Running = true;
             _lastPass.Clear();
@@ -346,7 +346,7 @@ namespace MidaVia.Core
                     return true;
                 }
             }
-            return ZNet.instance.IsDedicated() == false
+            return !ZNet.instance.IsDedicated()
                 && Player.m_localPlayer != null
                 && ZNetScene.InActiveArea(pos, ZNet.instance.GetReferencePosition());
         }
@@ -364,7 +364,7 @@ namespace MidaVia.Core
             Tally repeated = new Tally();   // objects taken back again within the repeat window
             Tally repeatedKinds = new Tally();
             Tally releasedPaused = new Tally();
-            Tally tookOver = summary ? new Tally() : null;
+            Tally owners = summary ? new Tally() : null;
             int objects = 0, atServer = 0, tame = 0, wildPaused = 0;
             _thisPass.Clear();
             _stationsThisPass.Clear();
@@ -389,7 +389,6 @@ namespace MidaVia.Core
                     // before holds default values when the id wasn't seen, so its fields are read
                     // only when it was.
                     bool knownBefore = _lastPass.TryGetValue(id, out Seen before);
-                    bool wasTracked = _lastPass.ContainsKey(id);
                     if (owner != mine)
                     {
                         if (owner == 0)
@@ -447,7 +446,7 @@ namespace MidaVia.Core
                     }
                     // Compares against the post-claim owner, so changes this pass made are
                     // reported too.
-                    if (wasTracked && before.Owner != owner)
+                    if (knownBefore && before.Owner != owner)
                     {
                         DebugWatch.OwnerChanged(zdo, before.Category, before.Owner, owner);
                     }
@@ -457,13 +456,13 @@ namespace MidaVia.Core
                     }
                     // The category seen first is kept, so reports keep the same label for an
                     // object over time.
-                    _thisPass[id] = new Seen { Owner = owner, Category = wasTracked ? before.Category : ObjectKinds.Category(zdo) };
+                    _thisPass[id] = new Seen { Owner = owner, Category = knownBefore ? before.Category : ObjectKinds.Category(zdo) };
                     if (summary)
                     {
                         objects++;
                         // Counts every object by owner name, including the server and unowned
                         // ones.
-                        tookOver.Add(Observers.PlayerName(owner));
+                        owners.Add(Observers.PlayerName(owner));
                         if (ZNetScene.instance.FindInstance(zdo) != null)
                         {
                             atServer++;
@@ -493,15 +492,15 @@ namespace MidaVia.Core
 
             if (repeated.Total > 0)
             {
-                string second = $"Took back {repeated.Total} object(s) claimed by players far from them ({repeated}): "
+                string message = $"Took back {repeated.Total} object(s) claimed by players far from them ({repeated}): "
                     + $"{repeatedKinds}. A client-side mod may be claiming objects at a distance.";
                 if (repeated.Total >= LargeChange)
                 {
-                    Log.Warning(second);
+                    Log.Warning(message);
                 }
                 else
                 {
-                    Log.Info(second);
+                    Log.Info(message);
                 }
             }
             if (tookBackFromFar.Total > 0)
@@ -530,11 +529,11 @@ namespace MidaVia.Core
             if (summary && Observers.Forced.Count > 0)
             {
                 int observerCount = Observers.All.Values.Count(o => o.On);
-                string fourth = $"Summary: {Observers.Forced.Count} zone(s) loaded by {observerCount} observer(s); {objects} objects, "
-                    + $"owners: {tookOver}; {atServer} running on the server; "
+                string message = $"Summary: {Observers.Forced.Count} zone(s) loaded by {observerCount} observer(s); {objects} objects, "
+                    + $"owners: {owners}; {atServer} running on the server; "
                     + $"{tame} tame(s) and {wildPaused} wild creature(s) paused"
                     + (heldBack > 0 ? $"; {heldBack} Eitr radiation bolt(s) held back." : ".");
-                Log.Info(fourth);
+                Log.Info(message);
                 TameWatch.Summary();
                 DebugWatch.Heartbeat();
             }
@@ -572,7 +571,7 @@ namespace MidaVia.Core
                 return; // the set of zones changed, so anything in them is explained by that
             }
             Tally outside = new Tally();
-            Tally stolen = new Tally();
+            Tally ownersNow = new Tally();
             foreach (KeyValuePair<ZDOID, Seen> was in _lastPass)
             {
                 if (_thisPass.ContainsKey(was.Key))
@@ -585,7 +584,7 @@ namespace MidaVia.Core
                 if (zdo != null && !Observers.IsForced(zdo.GetSector()))
                 {
                     outside.Add(was.Value.Category);
-                    stolen.Add(Observers.PlayerName(zdo.GetOwner()));
+                    ownersNow.Add(Observers.PlayerName(zdo.GetOwner()));
                     if (Log.DebugOn)
                     {
                         Vector3 pos = zdo.GetPosition();
@@ -596,7 +595,7 @@ namespace MidaVia.Core
             if (outside.Total >= LargeChange)
             {
                 Log.Warning($"{outside.Total} objects left the loaded zones within one pass ({outside}); "
-                    + $"owned now by: {stolen}.");
+                    + $"owned now by: {ownersNow}.");
             }
             else if (outside.Total > 0)
             {
