@@ -16,7 +16,7 @@ namespace MidaVia.Core
     // session after it has thrown too often.
     internal static class DebugWatch
     {
-        // ---- owner changes (all categories, from Observers.Apply) ----
+        // ---- owner changes (all categories, from ServerLoader's ownership pass) ----
 
         private static readonly Dictionary<string, List<Change>> OwnerChanges = new Dictionary<string, List<Change>>();
 
@@ -43,15 +43,15 @@ namespace MidaVia.Core
         internal static void EndOwnershipPass()
         {
             if (OwnerChanges.Count == 0) return;
-            foreach (var pass in OwnerChanges)
+            foreach (var direction in OwnerChanges)
             {
-                var byCategory = pass.Value.GroupBy(c => c.Category).OrderByDescending(g => g.Count())
+                var byCategory = direction.Value.GroupBy(c => c.Category).OrderByDescending(g => g.Count())
                     .Select(g => $"{g.Count()} {g.Key}");
-                Log.Debug($"Owner change {pass.Key}: {pass.Value.Count} object(s) ({string.Join(", ", byCategory)}); {WorldTime}.");
+                Log.Debug($"Owner change {direction.Key}: {direction.Value.Count} object(s) ({string.Join(", ", byCategory)}); {WorldTime}.");
                 // Ships come first and without limit, tames are only counted in the header, the
                 // rest is capped at MaxDetailLines.
-                foreach (Change c in pass.Value.Where(c => c.Category == "ships")
-                    .Concat(pass.Value.Where(c => c.Category != "ships" && c.Category != "tames").Take(MaxDetailLines)))
+                foreach (Change c in direction.Value.Where(c => c.Category == "ships")
+                    .Concat(direction.Value.Where(c => c.Category != "ships" && c.Category != "tames").Take(MaxDetailLines)))
                     Log.Debug($"  {c.Category} {c.Name} at {Where(c.Position)}");
             }
             // Cleared after every pass, so each change is reported exactly once.
@@ -87,9 +87,9 @@ namespace MidaVia.Core
             Log.Debug("Spawners: see the reference list next to the config (galraren.MidaVia.spawners.txt).");
         }
 
-        private static readonly System.Reflection.FieldInfo WaterMaskField
+        private static readonly FieldInfo WaterMaskField
             = AccessTools.Field(typeof(Floating), "s_waterVolumeMask");
-        private static readonly System.Reflection.FieldInfo ItemDropsField
+        private static readonly FieldInfo ItemDropsField
             = AccessTools.Field(typeof(ItemDrop), "s_instances");
 
         // Polling intervals, in seconds.
@@ -383,42 +383,42 @@ namespace MidaVia.Core
 
             foreach (ZDO zdo in PlantCandidates())
             {
-            float respawn = RespawnMinutes(zdo.GetPrefab());
-            if (respawn <= 0f) continue; // not a pickable plant
-            seen.Add(zdo.m_uid);
+                float respawn = RespawnMinutes(zdo.GetPrefab());
+                if (respawn <= 0f) continue; // not a pickable plant
+                seen.Add(zdo.m_uid);
 
-            Picked.TryGetValue(zdo.m_uid, out PlantState known);
-            if (!zdo.GetBool(ZDOVars.s_picked, false))
-            {
-                // A plant that was never seen picked has no entry and is not counted as regrown.
-                if (known != null) { recovered.Add(known); Picked.Remove(zdo.m_uid); }
-                continue;
-            }
-            long pickedAt = zdo.GetLong(ZDOVars.s_pickedTime, 0);
-            // With no pick time recorded (0 or 1), elapsed becomes double.MaxValue, so the plant
-            // counts as overdue at once and FormatOverdue reports it as "no pick time recorded"
-            // because the value is above 1e9.
-            double elapsed = pickedAt > 1 ? TimeSpan.FromTicks(gameNow - pickedAt).TotalMinutes : double.MaxValue;
-            double overdue = elapsed - respawn;
-            bool isOverdue = overdue > OverdueGraceMinutes;
+                Picked.TryGetValue(zdo.m_uid, out PlantState known);
+                if (!zdo.GetBool(ZDOVars.s_picked, false))
+                {
+                    // A plant that was never seen picked has no entry and is not counted as regrown.
+                    if (known != null) { recovered.Add(known); Picked.Remove(zdo.m_uid); }
+                    continue;
+                }
+                long pickedAt = zdo.GetLong(ZDOVars.s_pickedTime, 0);
+                // With no pick time recorded (0 or 1), elapsed becomes double.MaxValue, so the plant
+                // counts as overdue at once and FormatOverdue reports it as "no pick time recorded"
+                // because the value is above 1e9.
+                double elapsed = pickedAt > 1 ? TimeSpan.FromTicks(gameNow - pickedAt).TotalMinutes : double.MaxValue;
+                double overdue = elapsed - respawn;
+                bool isOverdue = overdue > OverdueGraceMinutes;
 
-            if (known == null)
-            {
-                GameObject prefab = ZNetScene.instance.GetPrefab(zdo.GetPrefab());
-                known = new PlantState { Name = prefab != null ? prefab.name : "?", Owner = zdo.GetOwner() };
-                Picked[zdo.m_uid] = known;
-            }
-            else if (known.Owner != zdo.GetOwner() && known.Overdue)
-            {
-                Log.Debug($"Overdue {known.Name} at {Where(zdo.GetPosition())} changed owner {Observers.PlayerName(known.Owner)} -> {Observers.PlayerName(zdo.GetOwner())}; {WorldTime}.");
-            }
-            known.Owner = zdo.GetOwner();
-            known.Position = zdo.GetPosition();
-            known.OverdueMinutes = overdue;
-            // Only the transition to overdue is reported, so a plant stays out of the log on later
-            // polls until it regrows or leaves view.
-            if (isOverdue && !known.Overdue) newlyOverdue.Add(zdo);
-            known.Overdue = isOverdue;
+                if (known == null)
+                {
+                    GameObject prefab = ZNetScene.instance.GetPrefab(zdo.GetPrefab());
+                    known = new PlantState { Name = prefab != null ? prefab.name : "?", Owner = zdo.GetOwner() };
+                    Picked[zdo.m_uid] = known;
+                }
+                else if (known.Owner != zdo.GetOwner() && known.Overdue)
+                {
+                    Log.Debug($"Overdue {known.Name} at {Where(zdo.GetPosition())} changed owner {Observers.PlayerName(known.Owner)} -> {Observers.PlayerName(zdo.GetOwner())}; {WorldTime}.");
+                }
+                known.Owner = zdo.GetOwner();
+                known.Position = zdo.GetPosition();
+                known.OverdueMinutes = overdue;
+                // Only the transition to overdue is reported, so a plant stays out of the log on later
+                // polls until it regrows or leaves view.
+                if (isOverdue && !known.Overdue) newlyOverdue.Add(zdo);
+                known.Overdue = isOverdue;
             }
 
             // Drops plants no longer inside any candidate sector, so a plant that leaves view and
@@ -544,12 +544,12 @@ namespace MidaVia.Core
             {
                 // -1 stands for an item list that could not be read, distinct from zero items in
                 // loaded zones.
-                int? items = ItemDropsField?.GetValue(null) is List<ItemDrop> drops
+                int items = ItemDropsField?.GetValue(null) is List<ItemDrop> drops
                     ? drops.Count(d => d != null && InLoadedZone(d.transform.position)) : -1;
                 int surtlings = Character.GetAllCharacters().Count(c => c != null
                     && InLoadedZone(c.transform.position) && Utils.GetPrefabName(c.gameObject).StartsWith("Surtling"));
                 int waterVolumes = WaterVolume.Instances.Count(w => w != null && InLoadedZone(w.transform.position));
-                string pickedCategories
+                string overdueByOwner
                     = string.Join(", ", Picked.Values.Where(p => p.Overdue)
                         .GroupBy(p => Observers.PlayerName(p.Owner))
                         .Select(g => $"{g.Key} x{g.Count()}"));
@@ -557,7 +557,7 @@ namespace MidaVia.Core
                 Log.Debug($"Heartbeat: {WorldTime}; water lookup mask {WaterMask?.ToString() ?? "?"}; water volumes in loaded zones {waterVolumes}; "
                     + $"wind {(EnvMan.instance != null ? EnvMan.instance.GetWindIntensity().ToString("0.00") : "?")}; items on the ground in loaded zones {items}; surtlings in loaded zones {surtlings}; "
                     + $"ships on the server {Ships.Count}; picked plants in view {Picked.Count}, overdue {Picked.Count(p => p.Value.Overdue)} "
-                    + $"[{pickedCategories}]; regrew since the last heartbeat {_regrew} ({_regrewOverdue} overdue) [{regrewBy}].");
+                    + $"[{overdueByOwner}]; regrew since the last heartbeat {_regrew} ({_regrewOverdue} overdue) [{regrewBy}].");
                 // Counts and the per-owner tally cover only the time since the previous heartbeat.
                 _regrew = _regrewOverdue = 0;
                 RegrewBy.Clear();
