@@ -13,10 +13,10 @@ namespace MidaVia;
 [BepInDependency(
     "com.jotunn.jotunn",
     BepInDependency.DependencyFlags.HardDependency)]
-[BepInIncompatibility("com.Frogger.ChunkLoader")]
-[BepInIncompatibility("com.zeecamelsnake.ChunkLoaderFix")]
+[BepInIncompatibility(FroggerGuid)]
+[BepInIncompatibility(ZeeCamelSnakeGuid)]
 [BepInDependency(
-    "ru.ivest.steadyframe",
+    SteadyFrameGuid,
     BepInDependency.DependencyFlags.SoftDependency)]
 [NetworkCompatibility(
     CompatibilityLevel.EveryoneMustHaveMod,

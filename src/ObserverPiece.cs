@@ -25,8 +25,8 @@ internal static class ObserverPiece
     /// These must stay equal to the stable hashes of SingleName and ClusterName, because IsObserver
     /// and RadiusOf compare them against a placed piece's prefab hash.
     /// </summary>
-    internal static readonly int SingleHash = "Landebex_ChunkObserver".GetStableHashCode();
-    internal static readonly int ClusterHash = "Landebex_ChunkObserverCluster".GetStableHashCode();
+    internal static readonly int SingleHash = SingleName.GetStableHashCode();
+    internal static readonly int ClusterHash = ClusterName.GetStableHashCode();
 
     internal const string SingleName = "Landebex_ChunkObserver";
     internal const string ClusterName = "Landebex_ChunkObserverCluster";
@@ -101,7 +101,7 @@ internal static class ObserverPiece
         // separately by Setup.
         GameObject single = PrefabManager.Instance.CreateClonedPrefab(SingleName, model);
         Setup(single);
-        Add(single, "Landebex's Chunk Observer", ObserverPiece.SingleDescription, SingleCost, IconActive);
+        Add(single, "Landebex's Chunk Observer", SingleDescription, SingleCost, IconActive);
 
         // Setup runs before ClusterModel.Build, so the cluster's model is built on a clone that is
         // already scaled and has its shaders replaced.
@@ -120,7 +120,7 @@ internal static class ObserverPiece
         }
 
         // The cluster's icon is rendered from its model, falling back to the single's.
-        Add(cluster, "Landebex's Chunk Observer Cluster", ObserverPiece.ClusterDescription, ClusterCost,
+        Add(cluster, "Landebex's Chunk Observer Cluster", ClusterDescription, ClusterCost,
             RenderIcon(cluster) ?? IconActive);
     }
 
@@ -131,7 +131,7 @@ internal static class ObserverPiece
             Name = name,
             Description = description,
             PieceTable = PieceTables.Hammer,
-            Category = "LandebexPieces",
+            Category = MidaViaPlugin.HammerCategory,
             Requirements = new[] { new RequirementConfig("Stone", stone, 0, true) },
         };
 
@@ -236,7 +236,7 @@ internal static class ObserverPiece
     /// <summary>Vanilla place, hit and destroy effects on our own pieces.</summary>
     internal static void CopyEffects(Piece piece, WearNTear wear)
     {
-        GameObject? source = Jotunn.Managers.PrefabManager.Instance.GetPrefab(EffectsFrom);
+        GameObject? source = PrefabManager.Instance.GetPrefab(EffectsFrom);
         if (source == null)
         {
             Log.Warning($"'{EffectsFrom}' not found; {piece.name} has no place or destroy effects.");

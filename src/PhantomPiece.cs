@@ -82,7 +82,7 @@ internal static class PhantomPiece
             Name = "Landebex's Phantom Spawner",
             Description = Description,
             PieceTable = PieceTables.Hammer,
-            Category = "LandebexPieces",
+            Category = MidaViaPlugin.HammerCategory,
             CraftingStation = "",
             Requirements = new[] { new RequirementConfig("Stone", Cost, 0, true) },
         };

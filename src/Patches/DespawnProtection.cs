@@ -127,7 +127,7 @@ namespace MidaVia.Patches {
 			BoatContext.Samples = 0;
 			// Below the -9999 cut-off, so it reads as "no centre yet" until the first sample
 			// arrives.
-			BoatContext.Centre = -10000f;
+			BoatContext.Centre = BoatContext.NoWater;
 		}
 
 		static Exception Finalizer(Exception __exception) {

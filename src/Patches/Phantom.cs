@@ -152,11 +152,11 @@ internal static class MarkPhantomSpawned
         // Triggered is true only between a phantom-made hit and Exit, so only creatures made
         // during that tick are marked.
         if (!PhantomContext.Triggered) return;
-        var id = __instance.GetComponent<ZNetView>()?.GetZDO();
-        if (id == null) return;
-        id.Set("QCL_phantom", true);
+        var zdo = __instance.GetComponent<ZNetView>()?.GetZDO();
+        if (zdo == null) return;
+        zdo.Set(ObjectKinds.PhantomSpawnedKey, true);
         Log.Debug(
             $"Phantom-run spawner made {Utils.GetPrefabName(__instance.gameObject)} " +
-            $"{id.m_uid}.");
+            $"{zdo.m_uid}.");
     }
 }
