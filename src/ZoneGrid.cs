@@ -17,9 +17,9 @@ internal sealed class ZoneGrid : MonoBehaviour
     /// </summary>
     private static ZoneGrid _instance;
 
-    private UnityEngine.Transform _root;
-    private UnityEngine.Material _material;
-    private readonly List<UnityEngine.LineRenderer> _pool = new();
+    private Transform _root;
+    private Material _material;
+    private readonly List<LineRenderer> _pool = new();
 
     /// <summary>
     /// Time.time at which Update hides the grid; Show sets it to now plus ShowSeconds.
@@ -52,10 +52,8 @@ internal sealed class ZoneGrid : MonoBehaviour
     private const float LineWidth = 0.12f;
     private const float PostWidth = 0.15f;
     private const float PostHeight = 20f;
-    private static readonly UnityEngine.Color White = new(1f, 1f, 1f,
-        0.85f);
-    private static readonly UnityEngine.Color Yellow = new(1f, 0.85f, 0.1f,
-        0.85f);
+    private static readonly Color White = new(1f, 1f, 1f, 0.85f);
+    private static readonly Color Yellow = new(1f, 0.85f, 0.1f, 0.85f);
 
     internal static void Hook(GameObject host) => _instance = host.AddComponent<ZoneGrid>();
 
@@ -167,13 +165,9 @@ internal sealed class ZoneGrid : MonoBehaviour
             i >= iMin && i <= iMax && j >= jMin && j <= jMax;
 
         for (var i = iMin; i <= iMax; i++)
-            GroundLine(CornerCoord(i), CornerCoord(jMin), CornerCoord(i), CornerCoord(jMax), 
-                White,
-                ref used);
+            GroundLine(CornerCoord(i), CornerCoord(jMin), CornerCoord(i), CornerCoord(jMax), White, ref used);
         for (var j = jMin; j <= jMax; j++)
-            GroundLine(CornerCoord(iMin), CornerCoord(j), CornerCoord(iMax), CornerCoord(j), 
-                White,
-                ref used);
+            GroundLine(CornerCoord(iMin), CornerCoord(j), CornerCoord(iMax), CornerCoord(j), White, ref used);
         for (var i = iMin; i <= iMax; i++)
         for (var j = jMin; j <= jMax; j++)
             Post(CornerCoord(i), CornerCoord(j), White, ref used);
@@ -282,11 +276,11 @@ internal sealed class ZoneGrid : MonoBehaviour
             _pool.Add(line);
         }
 
-        var n = _pool[used++];
-        n.gameObject.SetActive(true);
-        n.startWidth = n.endWidth = width; // both ends, constant along
-        n.startColor = n.endColor = colour;
-        return n;
+        var next = _pool[used++];
+        next.gameObject.SetActive(true);
+        next.startWidth = next.endWidth = width; // both ends, constant along
+        next.startColor = next.endColor = colour;
+        return next;
     }
 
     // "Sprites/Default" takes the line colours as they are; the other two are fallbacks in case
